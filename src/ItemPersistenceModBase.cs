@@ -603,6 +603,7 @@ public class ItemPersistenceModBase : BaseUnityPlugin
             try
             {
                 string prefabPath = GetFullPath(valuable.transform);
+                instance.mls.LogInfo($"Valuable in scene: {name} (${currentValue}, original ${originalValue}) at {prefabPath}");
             }
             catch
             {
@@ -629,6 +630,7 @@ public class ItemPersistenceModBase : BaseUnityPlugin
                 GameObject[] prefabs = Resources.LoadAll<GameObject>(path);
                 foreach (var prefab in prefabs)
                 {
+                    instance.mls.LogInfo("Valuable prefab found: " + path + "/" + prefab.name);
                 }
             }
             catch (Exception)

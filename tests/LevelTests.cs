@@ -48,6 +48,22 @@ namespace ItemPersistenceMod.Tests
         }
 
         [Fact]
+        public void OutroInTheArenaDropsTheSlotFileAndTheHeldItemsAndWritesNothing()
+        {
+            Host.NewLevel();
+            Host.WriteSlot("slot1", new SavedItem { PrefabName = "Vase" });
+            Host.Hold("Vase");
+            Transform truck = Host.Truck(new Vector3(0, 1, -17), Quaternion.identity);
+            Host.Valuable("Gold Bar", truck.position, 1000, 1000);
+            RunManager.instance.levelCurrent = RunManager.instance.levelArena;
+
+            GameDirector.instance.OutroStart();
+
+            Assert.False(File.Exists(Host.SlotFile("slot1")));
+            Assert.Empty(ItemPersistenceModBase.savedValuables);
+        }
+
+        [Fact]
         public void GenerateDoneSpawnsEachSavedValuableInTheNewTruckWithItsValuesAndRewritesTheFile()
         {
             Host.NewLevel();

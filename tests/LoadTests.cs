@@ -23,5 +23,12 @@ namespace ItemPersistenceMod.Tests
                 Assert.Contains("TruckLoot", patches.Prefixes.Concat(patches.Postfixes).Select(patch => patch.owner));
             }
         }
+
+        [Fact]
+        public void FiveSecondsAfterLoadTheSceneScanLogsEachValuableWithItsValuesAndEachPrefab()
+        {
+            Assert.Contains("[Info   :TruckLoot] Valuable in scene: Scanned Clock ($90, original $120) at Scanned Clock", Host.LoadLog);
+            Assert.Contains("[Info   :TruckLoot] Valuable prefab found: Valuables/01 Tiny/Scanned Ring", Host.LoadLog);
+        }
     }
 }

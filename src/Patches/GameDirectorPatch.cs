@@ -56,6 +56,7 @@ namespace ItemPersistenceMod.Patches
             {
                 if (IsArenaLevel())
                 {
+                    DeleteSaveFileForArena();
                     return false;
                 }
                 
