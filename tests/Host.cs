@@ -5,7 +5,6 @@ using System.IO;
 using System.Xml.Serialization;
 using BepInEx;
 using BepInEx.Bootstrap;
-using ItemPersistenceMod;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -17,7 +16,6 @@ namespace ItemPersistenceMod.Tests
     public static class Host
     {
         public static readonly string SaveFolder;
-        public static readonly Transform ArenaTruck;
 
         /// <summary>
         /// What the plug-in logged while it loaded and during the 5 s of frames after.
