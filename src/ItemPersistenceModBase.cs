@@ -238,8 +238,8 @@ public class ItemPersistenceModBase : BaseUnityPlugin
 
     public static void SaveValuablesToFile()
     {
-        // This returns early when nothing is held, so an empty truck never overwrites or creates a
-        // file. An existing file from an earlier run is left as it is.
+        // This returns early when nothing is held, so it never writes an empty file; the outro
+        // deletes the slot's file when the truck is empty.
         if (!hasSavedValuables || savedValuables == null || savedValuables.Count == 0)
         {
             return;

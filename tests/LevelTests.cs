@@ -22,7 +22,7 @@ namespace ItemPersistenceMod.Tests
         }
 
         [Fact]
-        public void OutroStoresJustTheValuablesInTheTruckRelativeToItAndAnEmptyTruckKeepsTheFile()
+        public void OutroStoresJustTheValuablesInTheTruckRelativeToItAndAnEmptyTruckDeletesTheFile()
         {
             Host.NewLevel();
             Transform truck = Host.Truck(new Vector3(0, 1, -17), QuarterTurn);
@@ -40,11 +40,10 @@ namespace ItemPersistenceMod.Tests
             AssertNear(new Vector3(0.6f, 0f, 0f), new Vector3(items[0].RotX, items[0].RotY, items[0].RotZ));
             Assert.Equal((300f, 250f), (items[0].DollarValueOriginal, items[0].DollarValueCurrent));
 
-            string saved = File.ReadAllText(Host.SlotFile("slot1"));
             UnityEngine.SceneManagement.SceneManager.LoadScene("Next");
             Host.Truck(new Vector3(0, 1, -17), Quaternion.identity);
             GameDirector.instance.OutroStart();
-            Assert.Equal(saved, File.ReadAllText(Host.SlotFile("slot1")));
+            Assert.False(File.Exists(Host.SlotFile("slot1")));
         }
 
         [Fact]

@@ -59,14 +59,18 @@ public class GameDirectorPatch
                 }
             }
             
-            // The file is only written when at least one valuable was found, so a level ending
-            // with an empty truck leaves the last saved file as it was.
+            // The file is only written when at least one valuable was found; a level ending with
+            // an empty truck deletes the slot's file, so items taken out are not restored again.
             if (insideCount > 0)
             {
                 ItemPersistenceModBase.hasSavedValuables = true;
                 
                 // Save to file
                 ItemPersistenceModBase.SaveValuablesToFile();
+            }
+            else if (System.IO.File.Exists(ItemPersistenceModBase.GetCurrentSaveFilePath()))
+            {
+                System.IO.File.Delete(ItemPersistenceModBase.GetCurrentSaveFilePath());
             }
             
             return true;
