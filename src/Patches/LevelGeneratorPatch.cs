@@ -220,10 +220,9 @@ public class LevelGeneratorPatch
                 // Method 2: Try standard Resources.Load for vanilla valuables
                 if (!spawnSuccessful)
                 {
-                    string foundPath; // Variable to store found path
                     // If the REPOLib route failed or is not available, the Resources folders are
                     // searched and the path that worked is returned for Photon.
-                    GameObject prefab = TryLoadValuablePrefab(prefabName, out foundPath);
+                    GameObject prefab = TryLoadValuablePrefab(prefabName, out string foundPath);
                     if (prefab != null)
                     {
                         // For multiplayer, use proper instantiation method
