@@ -1,13 +1,10 @@
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
-using Photon.Pun;
-using REPOLib.Modules;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
 using System.Linq;
-using REPOLib.Modules;
 
 namespace ItemPersistenceMod.Patches;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using Photon.Pun;
-using REPOLib.Modules;
 using System.Reflection;
 
 namespace ItemPersistenceMod.Patches;
