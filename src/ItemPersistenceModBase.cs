@@ -599,8 +599,8 @@ public class ItemPersistenceModBase : BaseUnityPlugin
             
             try
             {
-                string prefabPath = GetFullPath(valuable.transform);
-                instance.mls.LogInfo($"Valuable in scene: {name} (${currentValue}, original ${originalValue}) at {prefabPath}");
+                string scenePath = GetFullPath(valuable.transform);
+                instance.mls.LogInfo($"Valuable in scene: {name} (${currentValue}, original ${originalValue}) at {scenePath}");
             }
             catch
             {
